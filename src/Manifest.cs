@@ -7,7 +7,7 @@ namespace VesperLauncher;
 public sealed record ManifestFile(string Path, long Size, string Sha256, bool Seed = false);
 
 // The whole update manifest. GameHost is the game server address.
-public sealed record Manifest(long Version, string GameHost, IReadOnlyList<ManifestFile> Files, string? FilesBase = null);
+public sealed record Manifest(long Version, string? GameHost, IReadOnlyList<ManifestFile> Files, string? FilesBase = null);
 
 // A File that needs to be (re)downloaded, with the reason why.
 public sealed record PlanItem(ManifestFile File, string FullPath, string Reason);

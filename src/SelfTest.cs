@@ -497,6 +497,7 @@ public static class SelfTest
             return st != null && st.Login && !st.Game && st.Online == 7;
         });
         Check("status: garbage -> null", () => StatusClient.ParseStatus("nope") == null);
+        Check("status: non-number online reads as 0", () => StatusClient.ParseStatus("{\"login\":true,\"online\":\"5\"}") is { Login: true, Online: 0 });
         Check("news: parse + ignore bad items", () =>
         {
             // The non-object item 5 is skipped, not fatal.
@@ -579,7 +580,7 @@ public static class SelfTest
             File.WriteAllText(sp, "{\"BaseUrl\":\"javascript:alert(1)\",\"Language\":\"xx\"}");
             var bad = Settings.Load(sp);
             return ok.ClientFolder == @"D:\L2" && ok.Language == "en" && ok.BaseUrl == "https://a.test" && ok.LastManifestVersion == 9 &&
-                   bad.BaseUrl == "https://l2.launcher.example" && bad.Language == "ru";
+                   bad.BaseUrl == Settings.DefaultBaseUrl && bad.Language == "ru";
         });
 
         // -------- self-update manifest parsing (SelfUpdateLogic) --------
@@ -601,7 +602,8 @@ public static class SelfTest
             ("bad sha",                          "{\"launcher\":{\"file\":\"a.exe\",\"version\":\"1.0\",\"sha256\":\"abc\",\"size_bytes\":1}}"),
             ("zero size",                        "{\"launcher\":{\"file\":\"a.exe\",\"version\":\"1.0\",\"sha256\":\"" + h0 + "\",\"size_bytes\":0}}"),
             ("huge size",                        "{\"launcher\":{\"file\":\"a.exe\",\"version\":\"1.0\",\"sha256\":\"" + h0 + "\",\"size_bytes\":9999999999}}"),
-            ("missing sha",                      "{\"launcher\":{\"file\":\"a.exe\",\"version\":\"1.0\",\"size_bytes\":1}}") })
+            ("missing sha",                      "{\"launcher\":{\"file\":\"a.exe\",\"version\":\"1.0\",\"size_bytes\":1}}"),
+            ("string size",                      "{\"launcher\":{\"file\":\"a.exe\",\"version\":\"1.0\",\"sha256\":\"" + h0 + "\",\"size_bytes\":\"1\"}}") })
             Check("self-update rejected: " + name, () => SelfUpdateLogic.ParseLauncher(json) == null);
         // "0.3.0" must count as newer than "0.3"; the extra component is significant.
         Check("self-update: IsNewer compares versions, not strings", () =>
@@ -613,6 +615,21 @@ public static class SelfTest
         Check("self-update: unparsable input never triggers an update", () =>
             !SelfUpdateLogic.IsNewer("not-a-version", "0.3.0") &&
             !SelfUpdateLogic.IsNewer("0.3.0", "not-a-version"));
+        // The verified download only ever leaves a complete, matching file at exePath + ".new".
+        await CheckAsync("self-update: download verified into .new; bad hash -> SelfUpdateException, no .new", async () =>
+        {
+            byte[] build = Bytes("new launcher build");
+            string exe = Path.Combine(tmp, "VesperLauncher.exe");
+            var h = new FakeHandler(r => r.RequestUri!.AbsolutePath == "/files/launcher/VesperLauncher.exe"
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(build) }
+                : new HttpResponseMessage(HttpStatusCode.NotFound));
+            var rel = new LauncherRelease("0.3.1", "launcher/VesperLauncher.exe", build.Length, Hex(build));
+            await SelfUpdater.DownloadAsync(new HttpClient(h), "https://x.test", rel, exe, null, CancellationToken.None);
+            bool good = File.ReadAllBytes(exe + ".new").SequenceEqual(build);
+            File.Delete(exe + ".new");
+            try { await SelfUpdater.DownloadAsync(new HttpClient(h), "https://x.test", rel with { Sha256 = h0 }, exe, null, CancellationToken.None); return false; }
+            catch (SelfUpdateException) { return good && !File.Exists(exe + ".new") && !File.Exists(exe + ".new.part"); }
+        });
 
         Check("strings: ru/en switch", () =>
         {

@@ -36,7 +36,7 @@ public static class SelfUpdateLogic
             if (file == null || file.Length == 0 || file.Length > 200 || file.Contains("..")
                 || file.Contains('\\')) return null;
             if (sha == null || !HexRe.IsMatch(sha)) return null;
-            if (!l.TryGetProperty("size_bytes", out var sz) || !sz.TryGetInt64(out var size)
+            if (!l.TryGetProperty("size_bytes", out var sz) || sz.ValueKind != JsonValueKind.Number || !sz.TryGetInt64(out var size)
                 || size <= 0 || size > 1_000_000_000) return null; // 1 GB ceiling — a launcher exe
             // The hash is stored lowercase so DownloadAsync can compare it with its lowercased
             // computed hex using plain equality.

@@ -27,61 +27,10 @@ public static class SelfUpdater
         // becomes ".../files/a%20b/x.exe".
         var url = baseUrl.TrimEnd('/') + "/files/"
                   + string.Join("/", rel.Path.Split('/').Select(Uri.EscapeDataString));
-        Exception? last = null;
-        for (var attempt = 1; attempt <= 3; attempt++)
-        {
-            try
-            {
-                using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                // This first deadline covers the connection, the headers and the wait for the
-                // first chunk.
-                cts.CancelAfter(TimeSpan.FromMinutes(5));
-                using var resp = await http.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, cts.Token);
-                resp.EnsureSuccessStatusCode();
-                using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-                long written = 0;
-                await using (var src = await resp.Content.ReadAsStreamAsync(cts.Token))
-                await using (var dst = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
-                {
-                    var buf = new byte[81920];
-                    int n;
-                    while ((n = await src.ReadAsync(buf, cts.Token)) > 0)
-                    {
-                        // Every received chunk resets the deadline to 60 s. A slow download that
-                        // keeps moving survives; only a stall ends the attempt.
-                        cts.CancelAfter(TimeSpan.FromSeconds(60));
-                        written += n;
-                        // This is checked before writing, so an oversized body stops at the
-                        // announced size instead of filling the disk.
-                        if (written > rel.SizeBytes) throw new InvalidDataException("file larger than announced size");
-                        hash.AppendData(buf, 0, n);
-                        await dst.WriteAsync(buf.AsMemory(0, n), cts.Token);
-                        progress?.Report((written, rel.SizeBytes));
-                    }
-                }
-                // A stream that ends early fails here. The size and the hash must both match
-                // before the file becomes .new.
-                if (written != rel.SizeBytes)
-                    throw new InvalidDataException($"size mismatch ({written} != {rel.SizeBytes})");
-                if (Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant() != rel.Sha256)
-                    throw new InvalidDataException("SHA-256 mismatch");
-                // File.Move without overwrite throws if the target exists, so any earlier .new is
-                // removed first. Only a fully verified download ever reaches .new.
-                if (File.Exists(dest)) File.Delete(dest);
-                File.Move(tmp, dest);
-                return;
-            }
-            catch (Exception e) when (!ct.IsCancellationRequested)
-            {
-                last = e;
-                Log.Warn($"self-update download attempt {attempt}/3 failed: {e.Message}");
-                // The partial file is dropped so the next attempt starts from zero. A failed
-                // delete is harmless because FileMode.Create truncates.
-                try { if (File.Exists(tmp)) File.Delete(tmp); } catch { /* ignore */ }
-                if (attempt < 3) await Task.Delay(TimeSpan.FromSeconds(1.5), ct);
-            }
-        }
-        throw new SelfUpdateException(last?.Message ?? "download failed");
+        // Only a fully verified download ever reaches .new; any earlier .new is replaced.
+        await Updater.DownloadVerifiedAsync(http, url, dest, tmp, rel.SizeBytes, rel.Sha256, 3,
+            TimeSpan.FromSeconds(1.5), got => progress?.Report((got, rel.SizeBytes)),
+            m => new SelfUpdateException(m), ct);
     }
 
     /// <summary>Spawns a batch helper that waits for this process to exit,

@@ -24,8 +24,9 @@ public static class StatusClient
             // Only a JSON true counts. A string "true", the number 1 or a missing key all read as
             // false.
             bool B(string n) => r.TryGetProperty(n, out var p) && p.ValueKind == JsonValueKind.True;
-            // A missing "online" reads as 0, and negative counts are clamped to 0.
-            var online = r.TryGetProperty("online", out var o) && o.TryGetInt32(out var n2) ? n2 : 0;
+            // A missing or non-number "online" reads as 0, and negative counts are clamped to 0.
+            var online = r.TryGetProperty("online", out var o) && o.ValueKind == JsonValueKind.Number
+                && o.TryGetInt32(out var n2) ? n2 : 0;
             return new ServerStatus(B("login"), B("game"), Math.Max(0, online));
         }
         catch (JsonException) { return null; }

@@ -462,6 +462,9 @@ public static class SelfTest
             try { await upd.ApplyAsync(new[] { evilItem }, null, CancellationToken.None); return false; }
             catch (UpdateException) { return File.ReadAllText(Path.Combine(parent, "outside.dat")) == "do not touch"; }
         });
+        // A refused item is refused before any request or backup, not by a failing download.
+        Check("apply: refused item never requested, no backup outside", () =>
+            !handler.Requests.Contains("/files/outside.dat") && !File.Exists(Path.Combine(parent, "outside.dat" + UpdateLogic.BakSuffix)));
 
         // cancellation: already-cancelled token stops before any download
         await CheckAsync("apply: cancellation honoured", async () =>

@@ -23,10 +23,8 @@ public static class SelfUpdater
     {
         var dest = exePath + ".new";
         var tmp = dest + ".part";
-        // Each segment is escaped on its own so '/' stays a separator. For example "a b/x.exe"
-        // becomes ".../files/a%20b/x.exe".
-        var url = baseUrl.TrimEnd('/') + "/files/"
-                  + string.Join("/", rel.Path.Split('/').Select(Uri.EscapeDataString));
+        // For example "a b/x.exe" becomes ".../files/a%20b/x.exe".
+        var url = UpdateLogic.BuildFileUrl(baseUrl, rel.Path);
         // Only a fully verified download ever reaches .new; any earlier .new is replaced.
         await Updater.DownloadVerifiedAsync(http, url, dest, tmp, rel.SizeBytes, rel.Sha256, 3,
             TimeSpan.FromSeconds(1.5), got => progress?.Report((got, rel.SizeBytes)),

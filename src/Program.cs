@@ -65,7 +65,7 @@ public static class Program
     private static async Task<bool> SelfUpdateAsync(HttpClient http, string baseUrl, CancellationToken ct)
     {
         LauncherRelease? rel;
-        try { rel = SelfUpdateLogic.ParseLauncher(await http.GetStringAsync(baseUrl + "/files/version.json", ct)); }
+        try { rel = SelfUpdateLogic.ParseLauncher(await http.GetStringAsync(UpdateLogic.BuildFileUrl(baseUrl, "version.json"), ct)); }
         catch (Exception e) when (e is HttpRequestException or IOException || e is OperationCanceledException && !ct.IsCancellationRequested)
         {
             // An unreachable or missing version.json only skips the self-update.

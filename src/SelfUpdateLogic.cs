@@ -12,7 +12,7 @@ public static class SelfUpdateLogic
     /// 64 hex characters is the length of a SHA-256 digest written as text. Either letter case is
     /// accepted.
     /// </summary>
-    private static readonly Regex HexRe = new("^[0-9a-fA-F]{64}$", RegexOptions.Compiled);
+    internal static readonly Regex HexRe = new("^[0-9a-fA-F]{64}$", RegexOptions.Compiled);
     private static readonly Regex VersionRe = new(@"^\d{1,4}(\.\d{1,4}){1,3}$", RegexOptions.Compiled);
 
     public static LauncherRelease? ParseLauncher(string json)

@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 
 namespace VesperLauncher;
 

@@ -16,7 +16,6 @@ public static class UpdateLogic
     /// <summary>The only client folders an update may write to; the manifest's case of them is kept.</summary>
     private static readonly string[] TopFolders = ["system", "SysTextures"];
     private static readonly char[] BadChars = ['\\', ':', '*', '?', '"', '<', '>', '|'];
-    private static readonly Regex HexRe = new("^[0-9a-fA-F]{64}$", RegexOptions.Compiled);
     // Windows device names are reserved with any extension ("con.dat" too).
     private static readonly Regex DeviceRe = new(@"^(con|prn|aux|nul|com\d|lpt\d)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     // The launcher's own temp and backup names, and numbered backups: a manifest must not overwrite those.
@@ -92,7 +91,7 @@ public static class UpdateLogic
                     || !sz.TryGetInt64(out var size) || size < 0)
                     throw new ManifestException($"bad size for '{path}'");
                 var sha = f.TryGetProperty("sha256", out var h) && h.ValueKind == JsonValueKind.String ? h.GetString()! : "";
-                if (!HexRe.IsMatch(sha)) throw new ManifestException($"bad sha256 for '{path}'");
+                if (!SelfUpdateLogic.HexRe.IsMatch(sha)) throw new ManifestException($"bad sha256 for '{path}'");
                 // seed is optional, but when present only a JSON boolean is accepted.
                 var seed = false;
                 if (f.TryGetProperty("seed", out var sd))

@@ -253,7 +253,7 @@ public static class SelfTest
             return plan.Count == 4 && plan.All(p => p.File.Path != "system/same.ini");
         });
 
-        // -------- UpdateExecutor over a fake CDN --------
+        // -------- Updater over a fake CDN --------
         var served = files.ToDictionary(f => "/files/" + string.Join("/", f.path.Split('/').Select(Uri.EscapeDataString)), f => f.data);
         // Only the first missing.dat request gets HTTP 500. Interlocked.Exchange keeps that true
         // even if downloads run in parallel, so exactly one retry is expected.

@@ -47,7 +47,7 @@ public static class SelfTest
     /// expected to normalise to.
     /// </summary>
     static string Hex(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
-    static byte[] Bytes(string s) => System.Text.Encoding.UTF8.GetBytes(s);
+    static byte[] Bytes(string s) => Encoding.UTF8.GetBytes(s);
 
     /// <summary>Returns 0 when all checks pass, 1 otherwise.</summary>
     public static int Run()
@@ -104,7 +104,7 @@ public static class SelfTest
             Check("path accepted: " + good, () => UpdateLogic.TryResolvePath(root, good, out string full, out _) &&
                 (full.StartsWith(sys + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                  full.StartsWith(tex + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)));
-        Check("path: manifest case of top folder is kept", () => UpdateLogic.TryResolvePath(root, "SysTextures/x.utx", out string f, out string k) && f == Path.Combine(root, "SysTextures", "x.utx"));
+        Check("path: manifest case of top folder is kept", () => UpdateLogic.TryResolvePath(root, "SysTextures/x.utx", out string f, out _) && f == Path.Combine(root, "SysTextures", "x.utx"));
         // Only the exact top folders are accepted. Traversal and rooted or drive-relative forms
         // are rejected, along with backslashes, empty or "." segments, script or missing
         // extensions, trailing dots or spaces, device names, colons and wildcards, as are the two
@@ -197,7 +197,7 @@ public static class SelfTest
         // Without files_base, "/files/" goes after the site base, and a trailing slash on the base
         // is not doubled.
         Check("url: null files_base -> legacy {base}/files/", () =>
-            UpdateLogic.BuildFileUrl("https://x.test/", "a/b.dat", (string?)null) == "https://x.test/files/a/b.dat");
+            UpdateLogic.BuildFileUrl("https://x.test/", "a/b.dat", null) == "https://x.test/files/a/b.dat");
         Check("url: segments encoded", () =>
             UpdateLogic.BuildFileUrl("https://x.test/", "dir with space/ü#.dat") == "https://x.test/files/dir%20with%20space/%C3%BC%23.dat");
 

@@ -26,7 +26,7 @@ public static class StatusClient
             bool B(string n) => r.TryGetProperty(n, out var p) && p.ValueKind == JsonValueKind.True;
             // A missing or non-number "online" reads as 0, and negative counts are clamped to 0.
             var online = r.TryGetProperty("online", out var o) && o.ValueKind == JsonValueKind.Number
-                && o.TryGetInt32(out var n2) ? n2 : 0;
+                && o.TryGetInt32(out var count) ? count : 0;
             return new ServerStatus(B("login"), B("game"), Math.Max(0, online));
         }
         catch (JsonException) { return null; }
